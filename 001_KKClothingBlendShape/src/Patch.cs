@@ -1,0 +1,43 @@
+using ChaCustom;
+using HarmonyLib;
+using KKAPI.Utilities;
+using System;
+using UniRx;
+
+namespace KK_ClothingBlendShape
+{
+    class Patch
+    {
+        [HarmonyPatch(typeof(CvsClothes), "UpdateSelectClothes")]
+        [HarmonyPostfix]
+        private static void UpdateSelectClothes(CvsClothes __instance) => 
+            __instance.StartCoroutine(CoroutineUtils.CreateCoroutine( (Action)(() =>
+            {
+                if (!CustomBase.Instance.chaCtrl.objClothes[(int)__instance.typeClothes])
+                    return;
+
+                // 衣装着せ替え1フレーム後にIsSubParts判定、監視しかない
+                MakerGui.InitComp((int)__instance.typeClothes);
+            })));
+
+        [HarmonyPostfix, HarmonyPatch(typeof(CvsClothes), "FuncUpdateJacket")]
+        private static void FuncUpdateJacket() => 
+            Observable.TimerFrame(3).Subscribe(_ =>
+            {
+                if (!CustomBase.Instance.chaCtrl.objClothes[(int)ChaFileDefine.ClothesKind.top])
+                    return;
+
+                MakerGui.InitComp(0);
+            });
+
+        [HarmonyPostfix, HarmonyPatch(typeof(CvsClothes), "FuncUpdateSailor")]
+        private static void FuncUpdateSailor() => 
+            Observable.TimerFrame(3).Subscribe(_ =>
+            {
+                if (!CustomBase.Instance.chaCtrl.objClothes[(int)ChaFileDefine.ClothesKind.top])
+                    return;
+
+                MakerGui.InitComp(0);
+            });
+    }
+}
