@@ -31,6 +31,7 @@ namespace KK_ClothingBlendShape
         {
             /// INIT
             Logger = base.Logger;
+            Instance = this;
             harmony.PatchAll(typeof(Patch));
             KKAPI.Chara.CharacterApi.RegisterExtraBehaviour<ClothingBlendShapeController>(GUID);
             MakerGui.Initialize();

@@ -226,7 +226,8 @@ namespace KK_ClothingBlendShape
         private static void UpdateGui(int clothesKind, int subKind)
         {
             // Only sub-part indexes 0 and 1 have slider groups; -1 means the main clothing object.
-            if (subKind > 1)
+            // Inner shoes have no controls.
+            if (subKind > 1 || clothesKind == (int)ChaFileDefine.ClothesKind.shoes_inner)
                 return;
 
             ChaClothesBlendShape comp;

@@ -11,14 +11,14 @@ namespace KK_ClothingBlendShape
         [HarmonyPatch(typeof(CvsClothes), "UpdateSelectClothes")]
         [HarmonyPostfix]
         private static void UpdateSelectClothes(CvsClothes __instance) => 
-            __instance.StartCoroutine(CoroutineUtils.CreateCoroutine( (Action)(() =>
+            Observable.TimerFrame(3).Subscribe(_ =>
             {
                 if (!CustomBase.Instance.chaCtrl.objClothes[(int)__instance.typeClothes])
                     return;
 
-                // 衣装着せ替え1フレーム後にIsSubParts判定、監視しかない
+                // 衣装着せ替え3フレーム後、ChaClothesBlendShape登録後にIsSubParts判定、監視しかない
                 MakerGui.InitComp((int)__instance.typeClothes);
-            })));
+            });
 
         [HarmonyPostfix, HarmonyPatch(typeof(CvsClothes), "FuncUpdateJacket")]
         private static void FuncUpdateJacket() => 
