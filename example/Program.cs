@@ -53,7 +53,110 @@ public static class Program
         Host.CopyEnabled = true;
     }
 
+    private static void Print(string what, Kind kind, int sliders = 4) =>
+        Console.WriteLine($"{what}: sliders " + string.Join(" ", Enumerable.Range(0, sliders).Select(i => Host.Shown(Host.Slider(kind, i)))));
+
+    /// <summary>Jobs 1 to 4: an item's slots on a character, then the maker's sliders.</summary>
     private static void BlendShapes()
     {
+        var dress = Host.ShapeItem(105, 10, "Dress", ("Open", 0, new[] { 2, 2 }), ("Length", 1, new[] { 2 }), ("Broken", 2, new[] { 3, 2 }));
+        var shirt = Host.Item(105, 11, "Shirt");
+        var jacket = Host.Item(105, 2, "ジャケットタイプ");
+        var jacketBody = Host.ShapeItem(210, 1, "JacketBody", ("Zip", 0, new[] { 1 }));
+        var jacketSleeves = Host.ShapeItem(211, 1, "JacketSleeves", ("Roll", 0, new[] { 1 }));
+        var shoes = Host.ShapeItem(112, 1, "Boots", ("Heel", 0, new[] { 1 }));
+
+        var chara = Host.NewCharacter("chaF_001");
+        chara.ChangeCoordinateType(1);
+        chara.ChangeClothes((int)Kind.top, dress);
+        chara.ChangeCoordinateType(0);
+        chara.ChangeClothes((int)Kind.top, dress);
+        Engine.Step(2);
+        var item = chara.objClothes[(int)Kind.top];
+        Console.WriteLine($"Dress worn: Open {Host.Weight(item, "Open_0", 0)}/{Host.Weight(item, "Open_1", 0)}, Length " +
+            $"{Host.Weight(item, "Length_0", 1)}, Broken (cleared) {Host.Weight(item, "Broken_0", 2)}");
+
+        CustomBase.Open(chara);
+        var tabs = CustomBase.Instance.cvsClothes;
+        tabs[(int)Kind.top].UpdateSelectClothes(dress);
+        Engine.Step(3);
+        Print("Dress picked", Kind.top);
+        Host.Slider(Kind.top, 0).SetValue(65f);
+        Print("Open moved to 65", Kind.top);
+        Console.WriteLine($"  Open meshes: {Host.Weight(chara.objClothes[0], "Open_0", 0)}/{Host.Weight(chara.objClothes[0], "Open_1", 0)}");
+
+        tabs[(int)Kind.top].UpdateSelectClothes(shirt);
+        Engine.Step(3);
+        Print("Shirt picked", Kind.top);
+
+        tabs[(int)Kind.top].UpdateSelectClothes(jacket);
+        tabs[(int)Kind.top].FuncUpdateJacket(0, jacketBody);
+        tabs[(int)Kind.top].FuncUpdateJacket(1, jacketSleeves);
+        Engine.Step(3);
+        Host.Slider(Kind.top, 4).SetValue(40f);
+        Print("Jacket picked, Roll moved to 40", Kind.top, 8);
+        tabs[(int)Kind.top].UpdateSelectClothes(dress);
+        Engine.Step(3);
+        Print("Dress picked again (its entry went with the shirt)", Kind.top);
+        tabs[(int)Kind.top].UpdateSelectClothes(jacket);
+        Engine.Step(3);
+        Print("Jacket again (the dress's 105 entry cleared its 210-212 entries)", Kind.top, 8);
+
+        tabs[(int)Kind.shoes_inner].UpdateSelectClothes(shoes);
+        tabs[(int)Kind.shoes_outer].UpdateSelectClothes(shoes);
+        Engine.Step(3);
+        Host.Slider(Kind.shoes_outer, 0).SetValue(80f);
+        Console.WriteLine($"Outer shoes Heel moved to 80: inner shoes {Host.Weight(chara.objClothes[7], "Heel_0", 0)}, " +
+            $"outer {Host.Weight(chara.objClothes[8], "Heel_0", 0)}");
+
+        tabs[(int)Kind.top].UpdateSelectClothes(dress);
+        Engine.Step(3);
+        Host.Slider(Kind.top, 0).SetValue(65f);
+        chara.ChangeCoordinateType(1);
+        Engine.Step(3);
+        Host.Slider(Kind.top, 0).SetValue(30f);
+        Print("Outfit slot 1, Open moved to 30", Kind.top);
+        chara.ChangeCoordinateType(0);
+        Engine.Step(3);
+        Print("Back to slot 0", Kind.top);
+        Console.WriteLine($"  Open meshes: {Host.Weight(chara.objClothes[0], "Open_0", 0)}");
+        CustomBase.Close();
+
+        CardsAndOutfits(chara, dress);
+    }
+
+    /// <summary>Jobs 5 and 6: the weights set above go into a card and an outfit and come back.</summary>
+    private static void CardsAndOutfits(ChaControl chara, ListInfoBase dress)
+    {
+        string File(string name) => Path.Combine(Path.GetTempPath(), name);
+        chara.SaveCard(File("chaF_001.card"));
+        var fresh = Host.NewCharacter("chaF_002");
+        fresh.LoadCard(File("chaF_001.card"));
+        Engine.Step(2);
+        Console.WriteLine($"Card loaded on a fresh character: Open meshes {Host.Weight(fresh.objClothes[0], "Open_0", 0)}");
+
+        var plain = Host.NewCharacter("chaF_003");
+        plain.ChangeClothes((int)Kind.top, dress);
+        plain.SaveCard(File("plain.card"));
+        plain.SaveCoordinate(File("plain.coord"));
+        Console.WriteLine($"Card saved with no entries holds plug-in data: {ChaFile.Load(File("plain.card")).ext.ContainsKey(ClothingBlendShape.GUID)}");
+
+        CustomBase.Open(fresh);
+        Engine.Step(3);
+        Print("Card in the maker, slot 0", Kind.top);
+        fresh.SaveCoordinate(File("slot0.coord"));
+        fresh.ChangeCoordinateType(1);
+        Engine.Step(3);
+        Print("Slot 1", Kind.top);
+        fresh.LoadCoordinate(File("slot0.coord"));
+        Engine.Step(3);
+        Print("Slot 0's outfit loaded into slot 1", Kind.top);
+        fresh.ChangeCoordinateType(0);
+        Engine.Step(3);
+        Print("Slot 0 keeps its own", Kind.top);
+        fresh.LoadCoordinate(File("plain.coord"));
+        Engine.Step(3);
+        Print("Outfit without entries loaded into slot 0", Kind.top);
+        CustomBase.Close();
     }
 }
