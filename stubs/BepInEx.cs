@@ -12,16 +12,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -38,7 +31,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error, Warning, Info, Debug }
+    public enum LogLevel { Error, Debug }
 
     public class ManualLogSource
     {

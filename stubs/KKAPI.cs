@@ -130,14 +130,7 @@ namespace KKAPI.Maker
 
     public class MakerCategory
     {
-        public MakerCategory(string categoryName, string subCategoryName)
-        {
-            CategoryName = categoryName;
-            SubCategoryName = subCategoryName;
-        }
-
-        public string CategoryName { get; }
-        public string SubCategoryName { get; }
+        public MakerCategory(string categoryName, string subCategoryName) { }
     }
 
     public static class MakerConstants
@@ -152,11 +145,9 @@ namespace KKAPI.Maker.UI
     {
         protected BaseGuiEntry(MakerCategory category, BaseUnityPlugin owner)
         {
-            Category = category;
             Owner = owner ?? throw new ArgumentNullException(nameof(owner));
         }
 
-        public MakerCategory Category { get; }
         public BaseUnityPlugin Owner { get; }
         public GameObject ControlObject { get; private set; }
         public BehaviorSubject<bool> Visible { get; } = new BehaviorSubject<bool>(true);

@@ -100,8 +100,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
 
         internal override void OnDestroy()
         {
@@ -223,14 +221,11 @@ namespace UnityEngine
         private static readonly List<(MonoBehaviour owner, IEnumerator routine)> routines = new List<(MonoBehaviour, IEnumerator)>();
         private static readonly List<Func<bool>> updates = new List<Func<bool>>();
 
-        public static int frameCount { get; private set; }
-
         /// <summary>Advances the given number of frames: new components' Start, then coroutines, then per-frame callbacks.</summary>
         public static void Step(int frames = 1)
         {
             for (; frames > 0; frames--)
             {
-                frameCount++;
                 var started = starting.ToList();
                 starting.Clear();
                 started.Where(b => b).ToList().ForEach(b => Call(b, "Start"));
@@ -282,7 +277,7 @@ namespace UnityEngine
                 var method = t.GetMethod(message, Members, Type.EmptyTypes);
                 if (method != null)
                 {
-                    Catch(() => method.Invoke(b, null) is var _);
+                    Catch(() => { method.Invoke(b, null); return true; });
                     return;
                 }
             }
