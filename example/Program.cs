@@ -53,8 +53,13 @@ public static class Program
         Host.CopyEnabled = true;
     }
 
-    private static void Print(string what, Kind kind, int sliders = 4) =>
-        Console.WriteLine($"{what}: sliders " + string.Join(" ", Enumerable.Range(0, sliders).Select(i => Host.Shown(Host.Slider(kind, i)))));
+    /// <summary>Does what a user does, waits for the plug-in, then prints the top's sliders.</summary>
+    private static void Then(string what, Action action, int sliders = 4)
+    {
+        action();
+        Engine.Step(3);
+        Console.WriteLine($"{what}: sliders " + string.Join(" ", Enumerable.Range(0, sliders).Select(i => Host.Shown(Host.Slider(Kind.top, i)))));
+    }
 
     /// <summary>Jobs 1 to 4: an item's slots on a character, then the maker's sliders.</summary>
     private static void BlendShapes()
@@ -77,48 +82,33 @@ public static class Program
             $"{Host.Weight(item, "Length_0", 1)}, Broken (cleared) {Host.Weight(item, "Broken_0", 2)}");
 
         CustomBase.Open(chara);
-        var tabs = CustomBase.Instance.cvsClothes;
-        tabs[(int)Kind.top].UpdateSelectClothes(dress);
-        Engine.Step(3);
-        Print("Dress picked", Kind.top);
-        Host.Slider(Kind.top, 0).SetValue(65f);
-        Print("Open moved to 65", Kind.top);
+        var top = CustomBase.Instance.cvsClothes[(int)Kind.top];
+        Then("Dress picked", () => top.UpdateSelectClothes(dress));
+        Then("Open moved to 65", () => Host.Slider(Kind.top, 0).SetValue(65f));
         Console.WriteLine($"  Open meshes: {Host.Weight(chara.objClothes[0], "Open_0", 0)}/{Host.Weight(chara.objClothes[0], "Open_1", 0)}");
+        Then("Shirt picked", () => top.UpdateSelectClothes(shirt));
+        Then("Jacket picked", () =>
+        {
+            top.UpdateSelectClothes(jacket);
+            top.FuncUpdateJacket(0, jacketBody);
+            top.FuncUpdateJacket(1, jacketSleeves);
+        }, 8);
+        Then("Roll moved to 40", () => Host.Slider(Kind.top, 4).SetValue(40f), 8);
+        Then("Dress picked again (its entry went with the shirt)", () => top.UpdateSelectClothes(dress));
+        Then("Jacket again (the dress's 105 entry cleared its 210-212 entries)", () => top.UpdateSelectClothes(jacket), 8);
 
-        tabs[(int)Kind.top].UpdateSelectClothes(shirt);
-        Engine.Step(3);
-        Print("Shirt picked", Kind.top);
-
-        tabs[(int)Kind.top].UpdateSelectClothes(jacket);
-        tabs[(int)Kind.top].FuncUpdateJacket(0, jacketBody);
-        tabs[(int)Kind.top].FuncUpdateJacket(1, jacketSleeves);
-        Engine.Step(3);
-        Host.Slider(Kind.top, 4).SetValue(40f);
-        Print("Jacket picked, Roll moved to 40", Kind.top, 8);
-        tabs[(int)Kind.top].UpdateSelectClothes(dress);
-        Engine.Step(3);
-        Print("Dress picked again (its entry went with the shirt)", Kind.top);
-        tabs[(int)Kind.top].UpdateSelectClothes(jacket);
-        Engine.Step(3);
-        Print("Jacket again (the dress's 105 entry cleared its 210-212 entries)", Kind.top, 8);
-
-        tabs[(int)Kind.shoes_inner].UpdateSelectClothes(shoes);
-        tabs[(int)Kind.shoes_outer].UpdateSelectClothes(shoes);
+        CustomBase.Instance.cvsClothes[(int)Kind.shoes_inner].UpdateSelectClothes(shoes);
+        CustomBase.Instance.cvsClothes[(int)Kind.shoes_outer].UpdateSelectClothes(shoes);
         Engine.Step(3);
         Host.Slider(Kind.shoes_outer, 0).SetValue(80f);
         Console.WriteLine($"Outer shoes Heel moved to 80: inner shoes {Host.Weight(chara.objClothes[7], "Heel_0", 0)}, " +
             $"outer {Host.Weight(chara.objClothes[8], "Heel_0", 0)}");
 
-        tabs[(int)Kind.top].UpdateSelectClothes(dress);
-        Engine.Step(3);
+        Then("Dress picked (Open then moved to 65)", () => top.UpdateSelectClothes(dress));
         Host.Slider(Kind.top, 0).SetValue(65f);
-        chara.ChangeCoordinateType(1);
-        Engine.Step(3);
+        Then("Outfit slot 1", () => chara.ChangeCoordinateType(1));
         Host.Slider(Kind.top, 0).SetValue(30f);
-        Print("Outfit slot 1, Open moved to 30", Kind.top);
-        chara.ChangeCoordinateType(0);
-        Engine.Step(3);
-        Print("Back to slot 0", Kind.top);
+        Then("Open moved to 30 in slot 1, back to slot 0", () => chara.ChangeCoordinateType(0));
         Console.WriteLine($"  Open meshes: {Host.Weight(chara.objClothes[0], "Open_0", 0)}");
         CustomBase.Close();
 
@@ -141,22 +131,12 @@ public static class Program
         plain.SaveCoordinate(File("plain.coord"));
         Console.WriteLine($"Card saved with no entries holds plug-in data: {ChaFile.Load(File("plain.card")).ext.ContainsKey(ClothingBlendShape.GUID)}");
 
-        CustomBase.Open(fresh);
-        Engine.Step(3);
-        Print("Card in the maker, slot 0", Kind.top);
+        Then("Card in the maker, slot 0", () => CustomBase.Open(fresh));
         fresh.SaveCoordinate(File("slot0.coord"));
-        fresh.ChangeCoordinateType(1);
-        Engine.Step(3);
-        Print("Slot 1", Kind.top);
-        fresh.LoadCoordinate(File("slot0.coord"));
-        Engine.Step(3);
-        Print("Slot 0's outfit loaded into slot 1", Kind.top);
-        fresh.ChangeCoordinateType(0);
-        Engine.Step(3);
-        Print("Slot 0 keeps its own", Kind.top);
-        fresh.LoadCoordinate(File("plain.coord"));
-        Engine.Step(3);
-        Print("Outfit without entries loaded into slot 0", Kind.top);
+        Then("Slot 1", () => fresh.ChangeCoordinateType(1));
+        Then("Slot 0's outfit loaded into slot 1", () => fresh.LoadCoordinate(File("slot0.coord")));
+        Then("Slot 0 keeps its own", () => fresh.ChangeCoordinateType(0));
+        Then("Outfit without entries loaded into slot 0", () => fresh.LoadCoordinate(File("plain.coord")));
         CustomBase.Close();
     }
 }
