@@ -51,6 +51,16 @@ public static class Program
                     $"{target.material.renderQueue}, alpha {target.material.GetFloat(ChaShader._alpha_a)}/{target.material.GetFloat(ChaShader._alpha_b)}");
         }
         Host.CopyEnabled = true;
+
+        var loose = new GameObject("loose item");
+        loose.SetActive(false);
+        suit.Build(loose);
+        loose.SetActive(true);
+        Engine.Step();
+        var looseTargets = loose.GetComponent<ChaCopyBodyMaterial>().RendTarget;
+        looseTargets[0].material.mainTexture = new Texture("gloves_tex_2");
+        Engine.Step(2);
+        Console.WriteLine($"No character above the item: {looseTargets[0].material.name}, {looseTargets[1].material.name}");
     }
 
     /// <summary>Does what a user does, waits for the plug-in, then prints the top's sliders.</summary>
