@@ -37,7 +37,7 @@ namespace KKAPI.Chara
         {
             foreach (var (type, id) in behaviours)
                 ((CharaCustomFunctionController)character.gameObject.AddComponent(type)).ExtendedDataId = id;
-            Raise(character, c => c.OnReload(Mode));
+            CardLoaded(character);
         }
 
         internal static void Raise(ChaControl character, Action<CharaCustomFunctionController> handler)
