@@ -72,6 +72,10 @@ namespace KK_CopyChaBodyMat
                 {
                     if (RendTarget[i] != null)
                     {
+                        // The copy made on an earlier change is this item's own: destroy it, or
+                        // every change would leave one more material behind.
+                        if (RendTarget[i].sharedMaterial != null && RendTarget[i].sharedMaterial.name.StartsWith("DoNotEdit_"))
+                            Destroy(RendTarget[i].sharedMaterial);
                         // Assigning to material makes each renderer hold its own instance, so the
                         // queue, alpha and name changes below do not touch the body material
                         // itself.
