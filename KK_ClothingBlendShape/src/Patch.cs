@@ -1,7 +1,5 @@
 using ChaCustom;
 using HarmonyLib;
-using KKAPI.Utilities;
-using System;
 using UniRx;
 
 namespace KK_ClothingBlendShape
@@ -27,7 +25,7 @@ namespace KK_ClothingBlendShape
                 if (!CustomBase.Instance.chaCtrl.objClothes[(int)ChaFileDefine.ClothesKind.top])
                     return;
 
-                MakerGui.InitComp(0);
+                MakerGui.InitComp((int)ChaFileDefine.ClothesKind.top);
             });
 
         [HarmonyPostfix, HarmonyPatch(typeof(CvsClothes), "FuncUpdateSailor")]
@@ -37,7 +35,7 @@ namespace KK_ClothingBlendShape
                 if (!CustomBase.Instance.chaCtrl.objClothes[(int)ChaFileDefine.ClothesKind.top])
                     return;
 
-                MakerGui.InitComp(0);
+                MakerGui.InitComp((int)ChaFileDefine.ClothesKind.top);
             });
     }
 }
