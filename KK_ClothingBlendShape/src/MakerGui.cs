@@ -196,8 +196,7 @@ namespace KK_ClothingBlendShape
         {
             for (var j = 0; j < 2; j++)
             {
-                var index = j;
-                UpdateGui((int)ChaFileDefine.ClothesKind.top, index);
+                UpdateGui((int)ChaFileDefine.ClothesKind.top, j);
 
                 if (controller.ShapesCompSub[j])
                 {
