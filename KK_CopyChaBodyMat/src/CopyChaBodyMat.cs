@@ -34,7 +34,7 @@ namespace KK_CopyChaBodyMat
 
         public Renderer[] RendTarget => this.rendTarget;
 
-        private object chaControl;
+        private ChaControl chaControl;
 
         void Start()
         {
@@ -79,7 +79,7 @@ namespace KK_CopyChaBodyMat
                         // Assigning to material makes each renderer hold its own instance, so the
                         // queue, alpha and name changes below do not touch the body material
                         // itself.
-                        RendTarget[i].material = (chaControl as ChaControl).customMatBody;
+                        RendTarget[i].material = chaControl.customMatBody;
                         // Values outside 0 to 5000, including the default -1, leave the render
                         // queue copied from the body material.
                         if (0 <= customRenderQueue && customRenderQueue <= 5000)
@@ -92,7 +92,7 @@ namespace KK_CopyChaBodyMat
                     }
                 }
 
-                (chaControl as ChaControl).SetBodyBaseMaterial();
+                chaControl.SetBodyBaseMaterial();
             }
         }
     }
