@@ -55,7 +55,7 @@ namespace KK_ClothingBlendShape
         /// Jacket and sailor tops are built from sub-parts, and those sub-parts carry the
         /// components instead of the main top object.
         /// </summary>
-        internal bool IsSubParts { get { return ChaControl.infoClothes[0].Name == "ジャケットタイプ" || ChaControl.infoClothes[0].Name == "セーラータイプ"; } }
+        internal bool IsSubParts { get { return ChaControl.infoClothes[(int)ChaFileDefine.ClothesKind.top].Name == "ジャケットタイプ" || ChaControl.infoClothes[(int)ChaFileDefine.ClothesKind.top].Name == "セーラータイプ"; } }
 
         
         /// <summary>
