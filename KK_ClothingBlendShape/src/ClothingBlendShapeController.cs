@@ -232,14 +232,14 @@ namespace KK_ClothingBlendShape
             {
                 try
                 {
-                    var xmlNode = new PluginData()
+                    var pluginData = new PluginData()
                     {
                         version = 1
                     };
 
-                    xmlNode.data.Add(nameof(ClothesDataSet), MessagePackSerializer.Serialize(ClothesDataSet));
+                    pluginData.data.Add(nameof(ClothesDataSet), MessagePackSerializer.Serialize(ClothesDataSet));
 
-                    SetExtendedData(xmlNode);
+                    SetExtendedData(pluginData);
                 }
                 catch (Exception ex)
                 {
@@ -314,14 +314,14 @@ namespace KK_ClothingBlendShape
             {
                 try
                 {
-                    var xmlNode = new PluginData()
+                    var pluginData = new PluginData()
                     {
                         version = 1
                     };
 
-                    xmlNode.data.Add(nameof(ClothesDataSet), MessagePackSerializer.Serialize(clothesDataSet));
+                    pluginData.data.Add(nameof(ClothesDataSet), MessagePackSerializer.Serialize(clothesDataSet));
 
-                    SetCoordinateExtendedData(coordinate, xmlNode);
+                    SetCoordinateExtendedData(coordinate, pluginData);
                 }
                 catch (Exception ex)
                 {
