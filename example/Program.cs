@@ -19,7 +19,7 @@ public static class Program
         BlendShapes();
     }
 
-    /// <summary>Jobs 7 and 8.</summary>
+    /// <summary>A suit whose targets take the body material, with the setting on and off, and with no character.</summary>
     private static void CopyBodyMaterial()
     {
         var suit = Host.Item(109, 50, "BodySuitGloves", item =>
@@ -71,7 +71,7 @@ public static class Program
         Console.WriteLine($"{what}: sliders " + string.Join(" ", Enumerable.Range(0, sliders).Select(i => Host.Shown(Host.Slider(Kind.top, i)))));
     }
 
-    /// <summary>Jobs 1 to 4: an item's slots on a character, then the maker's sliders.</summary>
+    /// <summary>An item's slots on a character, then the maker's sliders.</summary>
     private static void BlendShapes()
     {
         var dress = Host.ShapeItem(105, 10, "Dress", ("Open", 0, new[] { 2, 2 }), ("Length", 1, new[] { 2 }), ("Broken", 2, new[] { 3, 2 }));
@@ -125,7 +125,7 @@ public static class Program
         CardsAndOutfits(chara, dress);
     }
 
-    /// <summary>Jobs 5 and 6: the weights set above go into a card and an outfit and come back.</summary>
+    /// <summary>The weights set above go into a card and an outfit and come back.</summary>
     private static void CardsAndOutfits(ChaControl chara, ListInfoBase dress)
     {
         string File(string name) => Path.Combine(Path.GetTempPath(), name);

@@ -80,7 +80,7 @@ public sealed class ClothingBlendShapeTests : IDisposable
     }
 
     [Fact]
-    public void Job1_LoadingPatchesTheTabsAddsTheControllerAndBuildsSliders()
+    public void LoadingPatchesTheTabsAddsTheControllerAndBuildsSliders()
     {
         Assert.Equal(ClothingBlendShape.GUID, chara.GetComponent<ClothingBlendShapeController>().ExtendedDataId);
         foreach (var method in new[] { "UpdateSelectClothes", "FuncUpdateJacket", "FuncUpdateSailor" })
@@ -90,7 +90,7 @@ public sealed class ClothingBlendShapeTests : IDisposable
     }
 
     [Fact]
-    public void Job2_ItemWakesWithTwentyAndTwoFramesLaterGetsTheStoredWeights()
+    public void ItemWakesWithTwentyAndTwoFramesLaterGetsTheStoredWeights()
     {
         Pick(Top, Dress);
         Slider(Top, 0).SetValue(65f);
@@ -114,7 +114,7 @@ public sealed class ClothingBlendShapeTests : IDisposable
     }
 
     [Fact]
-    public void Job3_PickedItemShowsItsNamedSlotsAndOthersHideThem()
+    public void PickedItemShowsItsNamedSlotsAndOthersHideThem()
     {
         Pick(Top, Dress);
         Assert.Equal(new[] { "Open=20", "-", "-", "-" }, Shown(Top));
@@ -123,7 +123,7 @@ public sealed class ClothingBlendShapeTests : IDisposable
     }
 
     [Fact]
-    public void Job4_MovingASliderSetsEveryMeshOfItsSlot()
+    public void MovingASliderSetsEveryMeshOfItsSlot()
     {
         Pick(Top, Dress);
         Slider(Top, 0).SetValue(65.4f);
@@ -193,7 +193,7 @@ public sealed class ClothingBlendShapeTests : IDisposable
     }
 
     [Fact]
-    public void Job5_CardKeepsTheWeightsAndBringsThemBack()
+    public void CardKeepsTheWeightsAndBringsThemBack()
     {
         Pick(Top, Dress);
         Slider(Top, 0).SetValue(65f);
@@ -210,7 +210,7 @@ public sealed class ClothingBlendShapeTests : IDisposable
     }
 
     [Fact]
-    public void Job6_OutfitLoadedIntoAnotherSlotReplacesItsWeights()
+    public void OutfitLoadedIntoAnotherSlotReplacesItsWeights()
     {
         Pick(Top, Dress);
         Slider(Top, 0).SetValue(65f);
